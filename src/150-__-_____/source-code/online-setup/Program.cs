@@ -9,11 +9,11 @@ namespace ZentaTro
         [STAThread]
         static void Main()
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-
             try
             {
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+
                 Application.Run(new SetupForm());
             }
             catch (Exception exc)

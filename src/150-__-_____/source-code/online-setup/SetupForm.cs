@@ -58,12 +58,15 @@ namespace ZentaTro
             try
             {
                 Program.Log("start");
+                // 下载站地址（HH_ONLINE_BASE_URL 可指向别处）
+                string site = Environment.GetEnvironmentVariable("HH_ONLINE_BASE_URL");
+                if (string.IsNullOrEmpty(site)) site = "https://downloads.example/dl/client";
                 // 1) 取最新版本号
                 try
                 {
                     WebClient v = new WebClient();
                     v.Headers.Add("Cache-Control", "no-cache");
-                    ver = v.DownloadString("https://downloads.example/dl/client/latest/version.txt").Trim();
+                    ver = v.DownloadString(site + "/latest/version.txt").Trim();
                     Program.Log("version=" + ver);
                 }
                 catch (Exception ex) { Program.Log("version fail: " + ex.Message); }
@@ -71,8 +74,8 @@ namespace ZentaTro
                 // 2) 确定下载地址
                 string test = Environment.GetEnvironmentVariable("HH_ONLINE_TEST_URL");
                 string url = !string.IsNullOrEmpty(test) ? test :
-                             (ver.Length > 0 ? "https://downloads.example/dl/client/drarovan-3d-client-setup-" + ver + ".exe"
-                                              : "https://downloads.example/dl/client/latest/setup.exe");
+                             (ver.Length > 0 ? site + "/drarovan-3d-client-setup-" + ver + ".exe"
+                                              : site + "/latest/setup.exe");
                 Program.Log("url=" + url);
                 Ui(delegate {
                     lbl.Text = (ver.Length > 0 ? "正在下载安装程序 v" + ver + "（约 152MB）…" : "正在下载安装程序（约 152MB）…");
