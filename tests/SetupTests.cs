@@ -40,7 +40,7 @@ public class SetupTests
         int port = FreePort();
         using var server = Process.Start(new ProcessStartInfo("python3", $"-m http.server --bind 127.0.0.1 --directory {dir} {port}") { RedirectStandardError = true })!;
         for (int i = 0; i < 100 && !Connects(port); i++) Thread.Sleep(100);
-        var psi = new ProcessStartInfo("mono", Path.Combine(Root, "src/150-__-_____/source-code/online-setup/bin/Debug/net48/online-setup.exe"));
+        var psi = new ProcessStartInfo("mono", Path.Combine(Root, "src/online-setup/bin/Debug/net48/online-setup.exe"));
         foreach (var kv in new[] { "TMPDIR=" + tmp, "DISPLAY=" + Display, "HH_ONLINE_BASE_URL=http://127.0.0.1:{0}/dl/client" }.Concat(env).Select(e => e.Split('=', 2)))
             psi.Environment[kv[0]] = kv[1] == "" ? null : string.Format(kv[1], port);
         using var app = Process.Start(psi)!;
