@@ -44,13 +44,13 @@ namespace ZentaTro
 
             // 窗口加载完成后再启动后台线程（避免句柄竞态）
             this.Load += delegate {
-                new Thread(new ThreadStart(Work)).Start();
+                new Thread(Work).Start();
             };
         }
 
         private void Ui(Action a)
         {
-            try { if (!this.IsDisposed) { this.BeginInvoke((Delegate)a); } } catch (Exception) { }
+            try { if (!this.IsDisposed) { this.BeginInvoke(a); } } catch (Exception) { }
         }
 
         private void Work()
